@@ -14,6 +14,11 @@ internal static class InstalledGame
 {
     public static string Installation(string root) { return Path.Combine(root, "installation"); }
     /// <summary>
+    /// The root that the distribution must stay on: D:\ unless COSMIC_RECOMPI_DRIVE names the root
+    /// that stands for it where there are no drive letters. It is read at each check.
+    /// </summary>
+    public static string Drive() { return Environment.GetEnvironmentVariable("COSMIC_RECOMPI_DRIVE") ?? @"D:\"; }
+    /// <summary>
     /// This only checks that the files exist. Their hashes are checked at launch by VerifyRuntime
     /// and VerifyImportedExecutable.
     /// </summary>
@@ -86,7 +91,7 @@ internal static class InstalledGame
     public static Process Start(string root, bool uncapped)
     {
         // Launching is refused unless the root resolves to the D: drive.
-        if (!Path.GetPathRoot(Path.GetFullPath(root)).Equals(@"D:\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Esta distribuição deve permanecer no disco D:.");
+        if (!Path.GetPathRoot(Path.GetFullPath(root)).Equals(Drive(), StringComparison.OrdinalIgnoreCase)) throw new IOException("Esta distribuição deve permanecer no disco D:.");
         if (!Ready(root)) throw new IOException("Prepare sua ISO antes de iniciar o jogo.");
         VerifyRuntime(root); VerifyImportedExecutable(root);
         string install = Installation(root);

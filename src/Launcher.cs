@@ -85,11 +85,11 @@ namespace CosmicRecompi
 
         private async Task Prepare()
         {
-            if (!Path.GetPathRoot(root).Equals(@"D:\", StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "Extraia este programa para o disco D: antes de continuar.", Text); return; }
+            if (!Path.GetPathRoot(root).Equals(InstalledGame.Drive(), StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "Extraia este programa para o disco D: antes de continuar.", Text); return; }
             using (var dialog = new OpenFileDialog { Filter = "Imagem Xbox 360 (*.iso)|*.iso", Title = "Selecione sua própria ISO", CheckFileExists = true, AddExtension = false, RestoreDirectory = true })
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                if (!Path.GetPathRoot(dialog.FileName).Equals(@"D:\", StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "Selecione uma ISO no disco D:.", Text); return; }
+                if (!Path.GetPathRoot(dialog.FileName).Equals(InstalledGame.Drive(), StringComparison.OrdinalIgnoreCase)) { MessageBox.Show(this, "Selecione uma ISO no disco D:.", Text); return; }
                 string installation = Path.Combine(root, "installation");
                 // Extraction goes into a uniquely named folder, so a cancelled or failed attempt
                 // never collides with a later one. The folder becomes "game" only after a complete
@@ -147,7 +147,7 @@ namespace CosmicRecompi
         private static void Main(string[] args)
         {
             string appRoot = AppDomain.CurrentDomain.BaseDirectory;
-            if (!Path.GetPathRoot(appRoot).Equals(@"D:\", StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetPathRoot(appRoot).Equals(InstalledGame.Drive(), StringComparison.OrdinalIgnoreCase))
             {
                 MessageBox.Show("Extraia o programa para o disco D:.", "Cosmic Recompi");
                 return;
