@@ -46,15 +46,17 @@ public class IsoImageTests
     public void MalformedImagesAreRefused(string fault, string message)
     {
         byte[] xex = TestImage.Entry(0, 0, 35, 0x40, false, "default.xex");
+        // default.xex, then a second entry 28 bytes (7 units) on.
+        string Beside(byte[] second) => TestImage.Write(TestImage.Join(TestImage.Entry(0, 7, 35, 0x40, false, "default.xex"), second));
         string path = fault switch
         {
             "no signature" => TestImage.Write(xex, signature: false),
             "no end signature" => TestImage.Write(xex, endSignature: false),
             "no default.xex" => Game("default.bin"),
-            "reserved name" => TestImage.Write(TestImage.Join(TestImage.Entry(0, 7, 35, 0x40, false, "default.xex"), TestImage.Entry(0, 0, 35, 1, false, "nul.txt"))),
-            "invalid name" => TestImage.Write(TestImage.Join(TestImage.Entry(0, 7, 35, 0x40, false, "default.xex"), TestImage.Entry(0, 0, 35, 1, false, "bad."))),
-            "folder loops to root" => TestImage.Write(TestImage.Join(TestImage.Entry(0, 7, 35, 0x40, false, "default.xex"), TestImage.Entry(0, 0, TestImage.RootSector, 48, true, "data"))),
-            "entry links to itself" => TestImage.Write(TestImage.Join(TestImage.Entry(0, 7, 35, 0x40, false, "default.xex"), TestImage.Entry(7, 0, 35, 1, false, "a.bin"))),
+            "reserved name" => Beside(TestImage.Entry(0, 0, 35, 1, false, "nul.txt")),
+            "invalid name" => Beside(TestImage.Entry(0, 0, 35, 1, false, "bad.")),
+            "folder loops to root" => Beside(TestImage.Entry(0, 0, TestImage.RootSector, 48, true, "data")),
+            "entry links to itself" => Beside(TestImage.Entry(7, 0, 35, 1, false, "a.bin")),
             _ => TestImage.Write(TestImage.Entry(0, 0, 35, 0x10000, false, "default.xex")),
         };
         Assert.Equal(message, Assert.Throws<InvalidDataException>(() => new IsoImage(path).Dispose()).Message);
