@@ -94,8 +94,9 @@ public sealed class IsoImage : IDisposable
     private void Directory(uint sector, uint size, string prefix, int depth)
     {
         // Each directory sector may be parsed only once; a second visit means a cycle or a shared
-        // table. The depth and 16 MiB size caps bound both recursion and the buffer.
-        if (depth > 64 || size > 16 * 1024 * 1024 || !directories.Add(sector)) throw new InvalidDataException("Diretório cíclico ou excessivo na ISO.");
+        // table. Empty directories hold no table, so they may share a sector. The depth and 16 MiB
+        // size caps bound both recursion and the buffer.
+        if (depth > 64 || size > 16 * 1024 * 1024 || size != 0 && !directories.Add(sector)) throw new InvalidDataException("Diretório cíclico ou excessivo na ISO.");
         if (size == 0) return;
         // Sectors are 0x800 bytes. checked turns an overflowing address into an exception instead
         // of a wrapped offset.

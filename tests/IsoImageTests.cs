@@ -12,11 +12,12 @@ public class IsoImageTests
     private static readonly byte[] Xex = Enumerable.Range(0, 0x40).Select(i => (byte)i).ToArray();
 
     // default.xex in sector 35 and data/level.bin (100 bytes) in sector 36; the data folder's table
-    // is in sector 34.
+    // is in sector 34. The empty folders a and b both have sector 0 and size 0.
     private static string Game(string rootName = "default.xex")
     {
         byte[] data = TestImage.Entry(0, 0, 36, 100, false, "level.bin");
-        byte[] root = TestImage.Join(TestImage.Entry(0, 7, 35, (uint)Xex.Length, false, rootName), TestImage.Entry(0, 0, 34, (uint)data.Length, true, "data"));
+        byte[] root = TestImage.Join(TestImage.Entry(0, 7, 35, (uint)Xex.Length, false, rootName), TestImage.Entry(0, 12, 34, (uint)data.Length, true, "data"),
+            TestImage.Entry(0, 16, 0, 0, true, "a"), TestImage.Entry(0, 0, 0, 0, true, "b"));
         return TestImage.Write(root, true, true, (34, data), (35, Xex), (36, new byte[100]));
     }
 
